@@ -295,7 +295,7 @@ internal class Program
 
     internal static bool DownloadAndInstallRuntime()
     {
-        var url = "https://aka.ms/dotnet/10.0/windowsdesktop-runtime-win-x64.exe";
+        var url = Environment.GetEnvironmentVariable("ONLINEMARK_RUNTIME_URL") ?? "https://aka.ms/dotnet/10.0/windowsdesktop-runtime-win-x64.exe";
         string tmp = Path.Combine(Path.GetTempPath(), "dotnet-runtime-10-win-x64.exe");
 
         Log("Downloading .NET 10 runtime (~55 MB)…");
