@@ -287,8 +287,7 @@ internal class Program
             })!;
             p.WaitForExit(5000);
             string output = p.StandardOutput.ReadToEnd();
-            return output.Contains("Microsoft.WindowsDesktop.App 10.") ||
-                   output.Contains("Microsoft.NETCore.App 10.");
+            return output.Contains("Microsoft.WindowsDesktop.App 10.");
         }
         catch { return false; }
     }

@@ -45,11 +45,17 @@ public class WineTests : IClassFixture<WineSetup>
     [Fact]
     public void B_InstallsWithTheDownloadedRuntime()
     {
+        // Only the base runtime is there: the tray needs the desktop runtime
+        string windows = Path.Combine(wine.Prefix, "drive_c", "windows");
+        File.WriteAllBytes(Path.Combine(windows, "dotnet.exe"), wine.RuntimeInstaller);
+        Directory.CreateDirectory(Path.Combine(windows, "shared", "Microsoft.NETCore.App", "10.0.0"));
+
         wine.Served = wine.RuntimeInstaller;
         var (code, screen) = wine.RunSetup("");
         Assert.Equal(0, code);
         Assert.Contains("Installation complete", screen);
-        Assert.Equal(wine.RuntimeInstaller, File.ReadAllBytes(Path.Combine(wine.Prefix, "drive_c", "windows", "dotnet.exe")));
+        Assert.Contains("Desktop Runtime not found", screen);
+        Assert.True(Directory.Exists(Path.Combine(windows, "shared", "Microsoft.WindowsDesktop.App")));
         AssertInstalled();
         Assert.Contains(@"""C:\Program Files\Zalrelix\OnlineMARK\OnlineMARK.Tray.exe""", wine.Run("reg", "query", RunKey, "/v", "OnlineMARK Tray").Output);
         string entry = wine.Run("reg", "query", UninstallKey).Output;
