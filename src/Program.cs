@@ -108,6 +108,13 @@ internal class Program
         Log("Tray autostart registered");
 
         // ── 8. Register with Windows uninstall ────────────────────
+        //   through a copy of this setup, which stays when the downloaded one is moved or deleted
+        string setupCopy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                                        "Zalrelix", "OnlineMARK", "OnlineMARK_Setup.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(setupCopy)!);
+        if (!string.Equals(Path.GetFullPath(p.SetupExe), setupCopy, StringComparison.OrdinalIgnoreCase))
+            File.Copy(p.SetupExe, setupCopy, overwrite: true);
+        p.SetupExe = setupCopy;
         using (var k = Registry.LocalMachine.CreateSubKey(
             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\OnlineMARKAgent"))
         {
@@ -116,7 +123,7 @@ internal class Program
             k.SetValue("DisplayVersion",       p.Version);
             k.SetValue("InstallLocation",      p.InstallDir);
             k.SetValue("UninstallString",      $"\"{p.SetupExe}\" uninstall");
-            k.SetValue("QuietUninstallString", $"\"{p.SetupExe}\" uninstall");
+            k.SetValue("QuietUninstallString", $"\"{p.SetupExe}\" uninstall /quiet");
             k.SetValue("NoModify",             1, RegistryValueKind.DWord);
             k.SetValue("NoRepair",             1, RegistryValueKind.DWord);
             k.SetValue("EstimatedSize",        50_000, RegistryValueKind.DWord);
@@ -440,6 +447,7 @@ internal class Program
 
     internal static void WaitForKey()
     {
+        if (Array.IndexOf(Environment.GetCommandLineArgs(), "/quiet") > 0) return;   // unattended: no one to press a key
         Console.WriteLine("\n  Press any key to exit…");
         Console.ReadKey(intercept: true);
     }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 using Xunit.Abstractions;
@@ -80,9 +81,13 @@ public class WineTests : IClassFixture<WineSetup>
     }
 
     [Fact]
-    public void D_UninstallsEverything()
+    public void D_UninstallsEverythingUnattendedFromTheRegisteredCommand()
     {
-        var (code, screen) = wine.RunSetup("uninstall");
+        string command = wine.Run("reg", "query", UninstallKey, "/v", "QuietUninstallString").Output;
+        var setup = Regex.Match(command, @"""(.+)"" (.+?)\r?\n");
+        File.Move(wine.SetupExe, wine.SetupExe + ".moved");   // the downloaded setup is gone
+
+        var (code, screen) = wine.RunSetup(setup.Groups[2].Value, setup.Groups[1].Value, key: false);
         Assert.Equal(0, code);
         Assert.Contains("Uninstall complete", screen);
         Assert.NotEqual(0, wine.Run("reg", "query", RunKey, "/v", "OnlineMARK Tray").Code);
@@ -116,6 +121,7 @@ public class WineSetup : IDisposable
     public string TempDir => Path.Combine(Prefix, "drive_c", "users", Environment.UserName, "Temp");
     public byte[] RuntimeInstaller { get; }
     public byte[]? Served { get; set; }
+    public string SetupExe => Path.Combine(published, "OnlineMARK.Setup", "OnlineMARK_Setup.exe");
 
     private readonly string published;
     private readonly string url;
@@ -162,11 +168,12 @@ public class WineSetup : IDisposable
         }
     }
 
-    // Runs the setup in a pseudo-terminal, answering its key prompt; returns its exit code and its screen.
-    public (int Code, string Screen) RunSetup(string action)
+    // Runs the setup in a pseudo-terminal, answering its key prompt if asked to, for at most 5 minutes;
+    // returns its exit code and its screen.
+    public (int Code, string Screen) RunSetup(string action, string? exe = null, bool key = true)
     {
         string screen = Path.Combine(published, "screen.txt");
-        var run = Execute("bash", "-c", $"printf x | script -qec 'wine {Path.Combine(published, "OnlineMARK.Setup", "OnlineMARK_Setup.exe")} {action}' {screen} >/dev/null");
+        var run = Execute("bash", "-c", $"{(key ? "printf x | " : "")}timeout 300 script -qec 'wine \"{exe ?? SetupExe}\" {action}' {screen} >/dev/null");
         return (run.Code, File.ReadAllText(screen));
     }
 
@@ -174,7 +181,8 @@ public class WineSetup : IDisposable
 
     private (int Code, string Output) Execute(string program, params string[] args)
     {
-        var start = new ProcessStartInfo(program, args) { RedirectStandardOutput = true, RedirectStandardError = true };
+        // Input stays open and empty, as in a console where no key is pressed
+        var start = new ProcessStartInfo(program, args) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["WINEPREFIX"] = Prefix;
         start.Environment["WINEDEBUG"] = "-all";
         start.Environment["ONLINEMARK_RUNTIME_URL"] = url + "windowsdesktop-runtime-win-x64.exe";
