@@ -208,7 +208,7 @@ internal class Program
         for (int i = 0; i < 15000; i += 500)
         {
             Thread.Sleep(500);
-            var query = Process.Start(new ProcessStartInfo("sc", $"query {SERVICE_NAME}")
+            using var query = Process.Start(new ProcessStartInfo("sc", $"query {SERVICE_NAME}")
             {
                 RedirectStandardOutput = true,
                 UseShellExecute        = false,
@@ -229,7 +229,7 @@ internal class Program
         for (int i = 0; i < 8000; i += 400)
         {
             Thread.Sleep(400);
-            var q = Process.Start(new ProcessStartInfo("sc", $"query {SERVICE_NAME}")
+            using var q = Process.Start(new ProcessStartInfo("sc", $"query {SERVICE_NAME}")
             {
                 RedirectStandardOutput = true,
                 UseShellExecute        = false,
@@ -278,7 +278,7 @@ internal class Program
             UseShellExecute = true
         };
         try { Process.Start(psi); }
-        catch { Console.Error.WriteLine("Administrator rights are required."); }
+        catch { Console.Error.WriteLine("Administrator rights are required."); Environment.Exit(1); }
         Environment.Exit(0);
     }
 
