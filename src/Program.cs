@@ -195,9 +195,9 @@ internal class Program
         {
             try { File.Delete(f); } catch { }
         }
-        foreach (string dir in new[] { p.AgentExe + ".new", p.TrayExe + ".new" })
+        foreach (string leftover in new[] { p.AgentExe + ".new", p.TrayExe + ".new" })
         {
-            try { File.Delete(dir); } catch { }
+            try { File.Delete(leftover); } catch { }
         }
 
         // ── 3. Tell service to stop ────────────────────────────────
