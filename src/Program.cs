@@ -293,8 +293,7 @@ internal class Program
                 CreateNoWindow         = true
             })!;
             p.WaitForExit(5000);
-            string output = p.StandardOutput.ReadToEnd();
-            return output.Contains("Microsoft.WindowsDesktop.App 10.");
+            return p.StandardOutput.ReadToEnd().Contains("Microsoft.WindowsDesktop.App 10.");
         }
         catch { return false; }
     }
@@ -331,7 +330,7 @@ internal class Program
                 hasher.AppendData(buffer, 0, read);
                 downloaded += read;
                 if (total > 0)
-                    Console.Write($"\r  Downloading: {(int)(downloaded * 100 / total),3}%  ({downloaded / 1048576} MB / {total / 1048576} MB)   ");
+                    Console.Write($"\r  Downloading: {downloaded * 100 / total,3}%  ({downloaded / 1048576} MB / {total / 1048576} MB)   ");
                 else
                     Console.Write($"\r  Downloading: {downloaded / 1048576} MB…   ");
             }
