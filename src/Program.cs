@@ -89,7 +89,7 @@ internal class Program
         // ── 5. Extract embedded binaries ──────────────────────────
         ExtractBinary("OnlineMARK.Setup.Resources.OnlineMARK.Agent.exe", p.AgentExe);
         ExtractBinary("OnlineMARK.Setup.Resources.OnlineMARK.Tray.exe", p.TrayExe);
-        Log($"Files extracted");
+        Log("Files extracted");
 
         // ── 6. Create + start Windows Service ───────────────────
         int svcResult = RunExe("sc", $"create {SERVICE_NAME} binPath= \"{p.AgentExe}\" DisplayName= \"{SERVICE_LABEL}\" start= auto");
@@ -97,7 +97,7 @@ internal class Program
         RunExe("sc", $"description {SERVICE_NAME} \"OnlineMARK kiosk monitoring agent — Zalrelix\"");
         RunExe("sc", $"failure {SERVICE_NAME} reset= 86400 actions= restart/5000/restart/10000/restart/30000");
         RunExe("sc", $"start {SERVICE_NAME}");
-        Log($"Windows Service installed & started");
+        Log("Windows Service installed & started");
 
         // ── 7. Tray autostart via HKLM Run ───────────────────────
         using (var runKey = Registry.LocalMachine.OpenSubKey(
@@ -136,9 +136,9 @@ internal class Program
         Console.WriteLine("\n  ✓ Installation complete!");
         Console.ResetColor();
         Console.WriteLine($"  Agent service:  sc query {SERVICE_NAME}");
-        Console.WriteLine($"  Config file:    %ProgramData%\\Zalrelix\\OnlineMARK\\agent.json");
-        Console.WriteLine($"  Logs:           %ProgramData%\\Zalrelix\\OnlineMARK\\logs\\");
-        Console.WriteLine($"\n  Open the tray icon to activate the agent with your terminal's serial number.");
+        Console.WriteLine("  Config file:    %ProgramData%\\Zalrelix\\OnlineMARK\\agent.json");
+        Console.WriteLine("  Logs:           %ProgramData%\\Zalrelix\\OnlineMARK\\logs\\");
+        Console.WriteLine("\n  Open the tray icon to activate the agent with your terminal's serial number.");
 
         WaitForKey();
         return 0;
